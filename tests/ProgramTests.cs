@@ -125,6 +125,20 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void SelfTestPassesOnANewFolderAndRefusesOneThatIsNotEmpty()
+    {
+        string folder = Path.Combine(dir, "self-test");
+        Assert.Equal(0, Run("Pad", "self-test", folder));
+        Assert.Contains("\"ok\":true", File.ReadAllText(Path.Combine(folder, "self-test.json")));
+        // The passed run leaves the folder not empty; a second run must change none of its files.
+        Func<string> files = () => string.Join("|", Array.ConvertAll(Directory.GetFileSystemEntries(folder), f => f + File.ReadAllText(f)));
+        string before = files();
+        Assert.Equal(1, Run("Pad", "self-test", folder));
+        Assert.Equal("Use a new empty self-test folder.", errors.Trim());
+        Assert.Equal(before, files());
+    }
+
+    [Fact]
     public void ReportsListNewestFirst()
     {
         Assert.Equal(0, Run("Pad", "feedback", dir, "issue", " Ann ", " It crashes "));
