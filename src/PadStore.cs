@@ -120,11 +120,10 @@ internal class PadStore
                 stream.Flush(true);
             }
             // File.Replace moves the old target to the backup path and the temporary file into
-            // place; the first save has no target, so a plain move is used. Mono's File.Replace
-            // ignores sharing, so opening the target unshared first refuses the save with
-            // IOException while another handle holds it, as Windows does.
-            if (File.Exists(full)) File.Open(full, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
-            if (File.Exists(full)) File.Replace(temporary, full, backup); else File.Move(temporary, full);
+            // place; the first save has no target, so a plain move is used.
+            // Mono's File.Replace ignores sharing, so opening the target unshared first refuses
+            // the save with IOException while another handle holds it, as Windows does.
+            if (File.Exists(full)) { File.Open(full, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); File.Replace(temporary, full, backup); } else File.Move(temporary, full);
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
